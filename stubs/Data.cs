@@ -21,14 +21,12 @@ namespace EPiServer.Data.Dynamic
         Identity Id { get; set; }
     }
 
-    [AttributeUsage(AttributeTargets.Class)]
     public class EPiServerDataStoreAttribute : Attribute
     {
         public bool AutomaticallyCreateStore { get; set; }
         public bool AutomaticallyRemapStore { get; set; }
     }
 
-    [AttributeUsage(AttributeTargets.Property)]
     public class EPiServerDataIndexAttribute : Attribute
     {
     }
@@ -43,13 +41,12 @@ namespace EPiServer.Data.Dynamic
         }
 
         // A new record gets an Identity; a record saved again replaces the one with its Identity.
-        public Identity Save(IDynamicData value)
+        public void Save(IDynamicData value)
         {
             if (value.Id == null)
                 value.Id = new Identity();
             _records.RemoveAll(r => r.Id == value.Id);
             _records.Add(value);
-            return value.Id;
         }
     }
 
