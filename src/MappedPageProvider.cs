@@ -46,7 +46,11 @@ namespace EPiServer.Research.PageProviders
 
             // The page ID is mapped back to its outside key, and the subclass returns the child
             // keys for that key.
-            List<string> ioMapList = GetChildren(MappedPageStore.Instance.LoadMapping(this.Name, pageLink.ID).PageKey);
+            MappedPage map = MappedPageStore.Instance.LoadMapping(this.Name, pageLink.ID);
+            // An ID with no mapping, such as a stale link, has no children.
+            if (map == null)
+                return new PageReferenceCollection();
+            List<string> ioMapList = GetChildren(map.PageKey);
 
             // A null list from the subclass is treated as having no children.
             if (ioMapList == null)
@@ -90,6 +94,12 @@ namespace EPiServer.Research.PageProviders
                 return null;
             }
             MappedPage map = MappedPageStore.Instance.LoadMapping(this.Name, pageLink.ID);
+            // As for a GUID, an ID with no mapping gives an empty GUID and a null URI.
+            if (map == null)
+            {
+                guid = Guid.Empty;
+                return null;
+            }
             guid = map.PageGuid;
             // The URI uses the ID of the page type loaded by the name that GetPageType returns for
             // the mapped key.
@@ -242,6 +252,8 @@ namespace EPiServer.Research.PageProviders
         
 
         protected DynamicDataStore _store;
+        // Shared by every instance, as they all use the one store.
+        static readonly Object _keyLock = new Object();
         public MappedPageStore()
         {
 
@@ -262,8 +274,12 @@ namespace EPiServer.Research.PageProviders
             mp.PageGuid = Guid.NewGuid();
             // The new ID is one more than the number of records in the whole store, across all
             // providers; with 3 records stored, the next key gets 4.
-            mp.PageID = _store.Items<MappedPage>().Count() + 1;
-            _store.Save(mp);
+            // The lock keeps two keys added at once from reading the same count.
+            lock (_keyLock)
+            {
+                mp.PageID = _store.Items<MappedPage>().Count() + 1;
+                _store.Save(mp);
+            }
             return mp;
         }
 
@@ -282,11 +298,15 @@ namespace EPiServer.Research.PageProviders
         {
             // Matches on both provider and key, so the same key under two providers gets two
             // separate records.
-            MappedPage mp = _store.Items<MappedPage>().Where(mpo => mpo.ProviderID == Provider && mpo.PageKey == Key).FirstOrDefault();
-            //Add key to database!
-            if (mp == null)
-                mp = AddKey(Provider, Key);
-            return mp;
+            // The lock makes the lookup and the add one step, so a key is added once.
+            lock (_keyLock)
+            {
+                MappedPage mp = _store.Items<MappedPage>().Where(mpo => mpo.ProviderID == Provider && mpo.PageKey == Key).FirstOrDefault();
+                //Add key to database!
+                if (mp == null)
+                    mp = AddKey(Provider, Key);
+                return mp;
+            }
         }
     }
 

@@ -35,18 +35,23 @@ namespace EPiServer.Data.Dynamic
     {
         List<IDynamicData> _records = new List<IDynamicData>();
 
+        // Callers get a copy, so a save on another thread does not change what they read.
         public IQueryable<T> Items<T>()
         {
-            return _records.OfType<T>().AsQueryable();
+            lock (_records)
+                return _records.OfType<T>().ToList().AsQueryable();
         }
 
         // A new record gets an Identity; a record saved again replaces the one with its Identity.
         public void Save(IDynamicData value)
         {
-            if (value.Id == null)
-                value.Id = new Identity();
-            _records.RemoveAll(r => r.Id == value.Id);
-            _records.Add(value);
+            lock (_records)
+            {
+                if (value.Id == null)
+                    value.Id = new Identity();
+                _records.RemoveAll(r => r.Id == value.Id);
+                _records.Add(value);
+            }
         }
     }
 

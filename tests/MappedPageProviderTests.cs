@@ -185,6 +185,10 @@ namespace MappedPageProviderTests
             Assert.Null(store.LoadMapping(first, count + 2));
             Assert.Null(store.LoadMapping(first, Guid.NewGuid()));
             Assert.Equal(count + 2, Store.Items<MappedPage>().Count());
+
+            // Keys added at once on several threads still get one page ID each.
+            int[] ids = Enumerable.Range(0, 200).AsParallel().Select(i => store.LoadMapping(first, "k" + i).PageID).ToArray();
+            Assert.Equal(200, ids.Distinct().Count());
         }
     }
 }
