@@ -38,10 +38,10 @@ namespace EPiServer.Research.PageProviders
             // takes this branch.
             if (pageLink.CompareToIgnoreWorkID(EntryPoint))  //if entry point
             {
-                List<string> plist = GetRootChildren();
+                List<string> rootKeys = GetRootChildren();
                 // A key lookup creates a missing mapping, so a root key gets its page ID and GUID
                 // the first time it is listed here.
-                return new PageReferenceCollection(plist.Select(s => ConstructPageReference(MappedPageStore.Instance.LoadMapping(this.Name, s).PageID)).ToArray<PageReference>());
+                return new PageReferenceCollection(rootKeys.Select(s => ConstructPageReference(MappedPageStore.Instance.LoadMapping(this.Name, s).PageID)).ToArray<PageReference>());
             }
 
             // The page ID is mapped back to its outside key, and the subclass returns the child
@@ -50,12 +50,12 @@ namespace EPiServer.Research.PageProviders
             // An ID with no mapping, such as a stale link, has no children.
             if (map == null)
                 return new PageReferenceCollection();
-            List<string> ioMapList = GetChildren(map.PageKey);
+            List<string> childKeys = GetChildren(map.PageKey);
 
             // A null list from the subclass is treated as having no children.
-            if (ioMapList == null)
+            if (childKeys == null)
                 return new PageReferenceCollection();
-            return new PageReferenceCollection(ioMapList.Select(s => ConstructPageReference(MappedPageStore.Instance.LoadMapping(this.Name, s).PageID)).ToArray<PageReference>());
+            return new PageReferenceCollection(childKeys.Select(s => ConstructPageReference(MappedPageStore.Instance.LoadMapping(this.Name, s).PageID)).ToArray<PageReference>());
         }
         protected override PageData GetLocalPage(PageReference pageLink, ILanguageSelector languageSelector)
         {
