@@ -41,7 +41,7 @@ namespace EPiServer.Research.PageProviders
                 List<string> rootKeys = GetRootChildren();
                 // A key lookup creates a missing mapping, so a root key gets its page ID and GUID
                 // the first time it is listed here.
-                return new PageReferenceCollection(rootKeys.Select(s => ConstructPageReference(MappedPageStore.Instance.LoadMapping(this.Name, s).PageID)).ToArray<PageReference>());
+                return new PageReferenceCollection(rootKeys.Select(s => ConstructPageReference(MappedPageStore.Instance.LoadMapping(this.Name, s).PageID)).ToArray());
             }
 
             // The page ID is mapped back to its outside key, and the subclass returns the child
@@ -55,7 +55,7 @@ namespace EPiServer.Research.PageProviders
             // A null list from the subclass is treated as having no children.
             if (childKeys == null)
                 return new PageReferenceCollection();
-            return new PageReferenceCollection(childKeys.Select(s => ConstructPageReference(MappedPageStore.Instance.LoadMapping(this.Name, s).PageID)).ToArray<PageReference>());
+            return new PageReferenceCollection(childKeys.Select(s => ConstructPageReference(MappedPageStore.Instance.LoadMapping(this.Name, s).PageID)).ToArray());
         }
         protected override PageData GetLocalPage(PageReference pageLink, ILanguageSelector languageSelector)
         {
